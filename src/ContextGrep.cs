@@ -3,6 +3,18 @@ using Microsoft.JScript.Vsa;
 
 public partial class ContextGrep : GlobalScope
 {
+    public static RegExpObject EscapePattern, AnsiEscapePattern, ColorPattern, NumberMapPattern, RangeItemPattern, QuotedStringPattern, RegExpLiteralPattern,
+        SingleQuoteContentPattern, SpecialCharPattern, MatchAllPattern, PathPrefixPattern, WildcardPattern2, PathSeparatorPattern, RegexEscapePattern,
+        AnsiSplitRegex, ColorCodeRegex;
+    public static ScriptFunction DefaultFunction, ParseFunction, ReadInputFunction, PrintLineFunction, ExitFunction, UsageFunction, ValidateFunction,
+        SearchFilesFunction, ReservedFunction, ColorNameFunction, FormatFunction, PrintFunction;
+    public static object ScriptHost, Context, Context_version;
+    public object FileSystem, pretreatment;
+
+    public ContextGrep(GlobalScope parent) : base(parent, parent.engine)
+    {
+    }
+
     [JSFunction(JSFunctionAttributeEnum.HasThisObject | JSFunctionAttributeEnum.HasEngine)]
     public static object CreateLookupFunction(object @this, VsaEngine engine, object arguments)
     {

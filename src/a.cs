@@ -9,7 +9,7 @@ public partial class ContextGrep : Microsoft.JScript.GlobalScope {
         Microsoft.JScript.Relational lessThan = new Microsoft.JScript.Relational((int)Microsoft.JScript.JSToken.LessThan);
         Microsoft.JScript.Relational greaterThan = new Microsoft.JScript.Relational((int)Microsoft.JScript.JSToken.GreaterThan);
         Microsoft.JScript.RegExpObject lineBreakPattern = (Microsoft.JScript.RegExpObject)c.GetOriginalRegExpConstructor().Construct("\\r?\\n", false, true, false);
-        Microsoft.JScript.FunctionObject fileHandler = Microsoft.JScript.FunctionExpression.JScriptFunctionExpression(typeof(ContextGrep).TypeHandle, "anonymous 3", "main.anonymous 3", new string[] {
+        Microsoft.JScript.FunctionObject fileHandler = Microsoft.JScript.FunctionExpression.JScriptFunctionExpression(typeof(ContextGrep).TypeHandle, "anonymous 3", nameof(SearchFile), new string[] {
                     "filepath"}, new Microsoft.JScript.JSLocalField[] {
                     new Microsoft.JScript.JSLocalField("filepath", typeof(object).TypeHandle, 0),
                     new Microsoft.JScript.JSLocalField("filepath_text", typeof(object).TypeHandle, 1),
@@ -224,7 +224,7 @@ public partial class ContextGrep : Microsoft.JScript.GlobalScope {
                             arg,
                             getMember(option, "subdir"),
                             new Microsoft.JScript.Closure(fileHandler)};
-                object listResult = Microsoft.JScript.LateBinding.CallValue(defaultThis(), FileListFunction, listArguments, false, false, c);
+                object listResult = Microsoft.JScript.LateBinding.CallValue(defaultThis(), SearchFilesFunction, listArguments, false, false, c);
                 loadLocals();
                 return finish(listResult);
             }

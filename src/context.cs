@@ -167,4 +167,59 @@ public partial class ContextGrep : GlobalScope {
         parentFrame.localVars[9] = searchFiles_regexp;
         return flag;
     }/* ScanFolder */
+
+    // main's callback for each file found: the path header, the file's lines, workFunction.
+    [JSFunction(JSFunctionAttributeEnum.HasThisObject | JSFunctionAttributeEnum.IsNested | JSFunctionAttributeEnum.HasEngine)]
+    public static object SearchFile(object thisObject, VsaEngine engine, object filepath) {
+        StackFrame parentFrame = (StackFrame)engine.ScriptObjectStackTop().GetParent();
+        object option = parentFrame.localVars[0], argv = parentFrame.localVars[1], arg = parentFrame.localVars[8];
+        object defaultThis = ((IActivationObject)engine.ScriptObjectStackTop()).GetDefaultThisObject();
+        object colorPath = new LateBinding("color_path", Convert.ToObject(option, engine)).GetNonMissingValue();
+        object lines;
+
+        if((Relational.JScriptCompare(new LateBinding("length", Convert.ToObject(argv, engine)).GetNonMissingValue(), 2) > 0
+                || RegExpPrototype.test(engine.GetOriginalRegExpConstructor().Construct("\\*|\\?", false, false, false), arg)
+                || Convert.ToBoolean(new LateBinding("subdir", Convert.ToObject(option, engine)).GetNonMissingValue(), true))
+                && Convert.ToBoolean(colorPath, true)){
+            parentFrame.localVars[7] = Convert.ToNumber(parentFrame.localVars[7]) + 1;
+            string filepathText = "\u001B[01;" + Convert.ToString(colorPath, true) + "m\r\n[" + Convert.ToString(parentFrame.localVars[7], true) + "] " + Convert.ToString(filepath, true) + "\u001B[00m\r\n";
+            LateBinding.CallValue(defaultThis, PrintFunction, new object[]{filepathText}, false, false, engine);
+        }
+        try{
+            object text = FileReadAll(defaultThis, engine, filepath, new LateBinding("unicodefile", Convert.ToObject(option, engine)).GetNonMissingValue());
+            object lineBreakPattern = engine.GetOriginalRegExpConstructor().Construct("\\r?\\n", false, true, false);
+            object normalized = new LateBinding("replace", Convert.ToObject(text, engine)).Call(new object[]{lineBreakPattern, "\n"}, false, false, engine);
+            lines = new LateBinding("split", Convert.ToObject(normalized, engine)).Call(new object[]{"\n"}, false, false, engine);
+        } catch(System.Exception){
+            Error(defaultThis, engine, "无法读取文件: " + Convert.ToString(filepath, true));
+            return 2;
+        }
+        return workFunction(defaultThis, engine, lines, option);
+    }/* SearchFile */
+
+    [JSFunction(JSFunctionAttributeEnum.HasThisObject | JSFunctionAttributeEnum.HasEngine)]
+    public static object FileReadAll(object thisObject, VsaEngine engine, object file, object byUnicode) {
+        object fso = GlobalObject.ActiveXObject.CreateInstance(new object[]{"Scripting.FileSystemObject"});
+        try{
+            return ReadTextFile(engine, fso, file, Convert.ToBoolean(byUnicode, true));
+        } catch(System.Exception){
+            if(!StrictEquality.JScriptStrictEquals(byUnicode, "auto")){
+                return null;
+            }
+            try{
+                return ReadTextFile(engine, fso, file, false);
+            } catch(System.Exception){
+            }
+        }
+        return null;
+    }/* FileReadAll */
+
+    // ts = fso.OpenTextFile(file,1,false,unicode); the whole text, '' when it is empty.
+    private static object ReadTextFile(VsaEngine engine, object fso, object file, bool unicode) {
+        object ts = new LateBinding("OpenTextFile", Convert.ToObject(fso, engine)).Call(new object[]{file, 1, false, unicode}, false, false, engine);
+        if(Convert.ToBoolean(new LateBinding("AtEndOfStream", Convert.ToObject(ts, engine)).GetNonMissingValue(), true)){
+            return "";
+        }
+        return new LateBinding("ReadAll", Convert.ToObject(ts, engine)).Call(new object[0], false, false, engine);
+    }
 }

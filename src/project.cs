@@ -56,7 +56,7 @@ public partial class ContextGrep : Microsoft.JScript.GlobalScope
             ContextGrep.AnsiSplitRegex = (Microsoft.JScript.RegExpObject)engine.GetOriginalRegExpConstructor().Construct("[^\\x1b]+|(\\x1b\\[\\x1b)|\\x1b\\[(\\d\\d(?:;\\d\\d)*)m|.", false, true, false);
         }
 
-        func1 = Microsoft.JScript.FunctionExpression.JScriptFunctionExpression(typeof(ContextGrep).TypeHandle, "anonymous 5", "ansisys_ConsoleColor.anonymous 5",
+        func1 = Microsoft.JScript.FunctionExpression.JScriptFunctionExpression(typeof(ContextGrep).TypeHandle, "anonymous 5", nameof(ApplyAnsiCodes),
             new string[] {
                 "$0",
                 "$1",
@@ -75,7 +75,7 @@ public partial class ContextGrep : Microsoft.JScript.GlobalScope
             "function($0,$1,$2,$3){\r\n\t\t\t\tif($1)return Console.Write('\\x1b[')\r\n\t\t\t\tif($2){\r\n\t\t\t\t\tvar $2_regexp = /(\\d)(\\d)/g\r\n\t\t\t\t\tvar exec\r\n\t\t\t\t\twhile(exec = $2_regexp.exec($2)){\r\n\t\t\t\t\t\tif(exec[0]=='00'){\r\n\t\t\t\t\t\t\tConsole.ResetColor()\r\n\t\t\t\t\t\t} else if(exec[1]=='3'){\r\n\t\t\t\t\t\t\tConsole.ForegroundColor = AnsiColor2ConsoleColor(exec[2])\r\n\t\t\t\t\t\t} else if(exec[1]=='4'){\r\n\t\t\t\t\t\t\tConsole.BackgroundColor = AnsiColor2ConsoleColor(exec[2])\r\n\t\t\t\t\t\t}\r\n\t\t\t\t\t}\r\n\t\t\t\t} else {\r\n\t\t\t\t\tConsole.Write($0)\r\n\t\t\t\t}\r\n\t\t\t}",
             engine);
 
-        funexpr2 = Microsoft.JScript.FunctionDeclaration.JScriptFunctionDeclaration(typeof(ContextGrep).TypeHandle, "AnsiColor2ConsoleColor", "ansisys_ConsoleColor.AnsiColor2ConsoleColor",
+        funexpr2 = Microsoft.JScript.FunctionDeclaration.JScriptFunctionDeclaration(typeof(ContextGrep).TypeHandle, "AnsiColor2ConsoleColor", nameof(LookUpConsoleColorName),
             new string[] {
                 "strColor"}, new Microsoft.JScript.JSLocalField[] {
             new Microsoft.JScript.JSLocalField("strColor", typeof(Object).TypeHandle, 0),

@@ -13,9 +13,9 @@ public partial class ContextGrep : GlobalScope
     [JSFunction(JSFunctionAttributeEnum.HasThisObject | JSFunctionAttributeEnum.HasEngine)]
     public static object workFunction(object @this, VsaEngine engine, object Lines, object option_bak)
     {
-        if (EscapePattern == null)
+        if (AnsiEscapePattern == null)
         {
-            EscapePattern = (RegExpObject) engine.GetOriginalRegExpConstructor().Construct("\\x1b\\[", false, true, false);
+            AnsiEscapePattern = (RegExpObject) engine.GetOriginalRegExpConstructor().Construct("\\x1b\\[", false, true, false);
         }
 
         object option = engine.GetOriginalObjectConstructor().ConstructObject();
@@ -258,7 +258,7 @@ public partial class ContextGrep : GlobalScope
                         {
                             for (object line = 0; Relational.JScriptCompare(line, JsGet(engine, slice, "length")) < 0; line = Convert.ToNumber(line) + 1)
                             {
-                                JsSetItem(slice, line, JsCall(engine, JsGetItem(engine, slice, line), "replace", EscapePattern, "\u001B[\u001B"));
+                                JsSetItem(slice, line, JsCall(engine, JsGetItem(engine, slice, line), "replace", AnsiEscapePattern, "\u001B[\u001B"));
                             }
                             if (Convert.ToBoolean(JsGet(engine, option, "color_key"), true))
                             {
