@@ -164,6 +164,7 @@ public partial class ContextGrep : GlobalScope {
 
 		SetOption(option, "color_key", RemoveOverriddenColors(GetOption(option, "color_key")));
 		SetOption(option, "color_info", RemoveOverriddenColors(GetOption(option, "color_info")));
+		SetOption(option, "color_path", RemoveOverriddenColors(GetOption(option, "color_path")));
 
 		if (!Convert.ToBoolean(argv.length, true)) {
 			Error(scope, engine, "未指定匹配条件，使用 --help 开关可查看帮助");

@@ -50,9 +50,7 @@ public partial class ContextGrep : GlobalScope
         int state = FindStart;
         double repeatCount = 0;
         object lastEnd = -1;
-        object defaultStart = GlobalObject.isNaN(JsGet(engine, option, "context_from"))
-            ? (object) 0
-            : JsGet(engine, option, "context_from");
+        object defaultStart = 0;
         bool printed = false;
         object outStart = null;
         object matchStart = null;
@@ -128,7 +126,7 @@ public partial class ContextGrep : GlobalScope
 
                 if (!GlobalObject.isNaN(JsGet(engine, option, "context_from")))
                 {
-                    outStart = Relational.JScriptCompare(matchStart, JsGet(engine, option, "context_from")) > 0
+                    outStart = Relational.JScriptCompare(matchStart, JsGet(engine, option, "context_from")) >= 0
                         ? JsSubtract(matchStart, JsGet(engine, option, "context_from"))
                         : defaultStart;
                 }
