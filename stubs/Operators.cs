@@ -46,7 +46,6 @@ namespace Microsoft.JScript
         {
             text = text.Trim();
             if (text.Length == 0) return 0;
-            if (Regex.IsMatch(text, "^0[xX][0-9a-fA-F]+$")) return (double)System.Numerics.BigInteger.Parse("0" + text.Substring(2), NumberStyles.HexNumber);
             if (!NumberLiteral.IsMatch(text)) return double.NaN;
             return text.EndsWith("Infinity") ? (text[0] == '-' ? double.NegativeInfinity : double.PositiveInfinity) : double.Parse(text, CultureInfo.InvariantCulture);
         }
