@@ -134,11 +134,15 @@ namespace Microsoft.JScript
 
         internal static object Arg(IList<object> args, int i) => i < args.Count ? args[i] : null;
 
-        internal static double Integer(object value) => double.IsNaN(Convert.ToNumber(value)) ? 0 : Math.Truncate(Convert.ToNumber(value));
+        internal static double Integer(object value) => Convert.ToNumber(value) is var d && double.IsNaN(d) ? 0 : Math.Truncate(d);
 
         // A relative position as slice, splice and substr read it: negative counts from the end.
-        internal static int Position(object value, int length, int otherwise) =>
-            value == null ? otherwise : (int)(Integer(value) < 0 ? Math.Max(length + Integer(value), 0) : Math.Min(Integer(value), length));
+        internal static int Position(object value, int length, int otherwise)
+        {
+            if (value == null) return otherwise;
+            double d = Integer(value);
+            return (int)(d < 0 ? Math.Max(length + d, 0) : Math.Min(d, length));
+        }
 
         // A count as splice and substr read it: all that is available when it is missing.
         internal static int Count(object value, int available) => value == null ? available : (int)Math.Clamp(Integer(value), 0, available);
@@ -291,7 +295,7 @@ namespace Microsoft.JScript
     {
         private readonly MethodInfo method;
         private readonly JSFunctionAttributeEnum attributes;
-        private readonly int frameSize;
+        private readonly int frameSize, parameterCount;
         private readonly string text;
 
         internal FunctionObject(RuntimeTypeHandle handle, string methodName, string[] formalParameters, JSLocalField[] fields, string text, VsaEngine engine)
@@ -301,6 +305,7 @@ namespace Microsoft.JScript
             attributes = method.GetCustomAttribute<JSFunctionAttribute>()?.attributes ?? JSFunctionAttributeEnum.None;
             length = formalParameters.Length;
             frameSize = fields.Length;
+            parameterCount = method.GetParameters().Length;
             this.text = text;
             this.engine = engine;
             parent = engine.ScriptObjectStackTop();
@@ -314,7 +319,7 @@ namespace Microsoft.JScript
             List<object> values = new List<object>();
             if (attributes.HasFlag(JSFunctionAttributeEnum.HasThisObject)) values.Add(thisob);
             if (attributes.HasFlag(JSFunctionAttributeEnum.HasEngine)) values.Add(engine);
-            int formals = method.GetParameters().Length - values.Count;
+            int formals = parameterCount - values.Count;
             for (int i = 0; i < formals; i++) values.Add(Arg(args, i));
             engine.PushScriptObject(new StackFrame(scope, frameSize, engine));
             try
