@@ -56,6 +56,11 @@ public class RuleTests : Ncontext
         Write("b.txt", "k\ne1\ne2\nx\ny");
         Assert.Equal((Block("k", "e1", "e2"), "", 0), Run("-k", "e", "k", "b.txt"));
         Assert.Equal((Block("k", "e1", "e2", "x"), "", 0), Run("--repeat-option.key2", "-k", "e", "k", "b.txt"));
+        Write("c.txt", "a\nb\nk1\nk2");
+        Assert.Equal((Block("b", "k1", "k2"), "", 0), Run("-r", "k", "c.txt"));
+        Write("d.txt", "s\nk\nx\ne1\ne2");
+        Assert.Equal((Block("s", "k", "x", "e1", "e2"), "", 0), Run("-k", "e", "k", "d.txt"));
+        Assert.Equal((Block("s", "k", "x", "e1", "e2"), "", 0), Run("--repeat-option.key2", "-k", "e", "k", "d.txt"));
     }
 
     [Fact]

@@ -99,7 +99,7 @@ public partial class ContextGrep : GlobalScope
                 {
                     index = found;
                 }
-                if (Convert.ToBoolean(JsGet(engine, option, "repeat_key1"), true) && matched)
+                if (Convert.ToBoolean(JsGet(engine, option, "repeat_key1"), true) && matched && Relational.JScriptCompare(index, JsSubtract(JsGet(engine, Lines, "length"), 1)) < 0)
                 {
                     continue;
                 }
@@ -163,7 +163,7 @@ public partial class ContextGrep : GlobalScope
                     continue;
                 }
                 matchEnd = index;
-                if (Convert.ToBoolean(JsGet(engine, option, "repeat_key2"), true) && Convert.ToBoolean(endFound, true))
+                if (Convert.ToBoolean(JsGet(engine, option, "repeat_key2"), true) && Convert.ToBoolean(endFound, true) && Relational.JScriptCompare(index, JsSubtract(JsGet(engine, Lines, "length"), 1)) < 0)
                 {
                     continue;
                 }
@@ -183,7 +183,7 @@ public partial class ContextGrep : GlobalScope
                     outEnd = Relational.JScriptCompare(end, JsGet(engine, Lines, "length")) > 0
                         ? JsGet(engine, Lines, "length")
                         : end;
-                    index = outEnd;
+                    index = Convert.ToNumber(index) - 1;
                 }
                 state = Output;
             }
