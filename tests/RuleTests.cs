@@ -61,6 +61,9 @@ public class RuleTests : Ncontext
         Write("d.txt", "s\nk\nx\ne1\ne2");
         Assert.Equal((Block("s", "k", "x", "e1", "e2"), "", 0), Run("-k", "e", "k", "d.txt"));
         Assert.Equal((Block("s", "k", "x", "e1", "e2"), "", 0), Run("--repeat-option.key2", "-k", "e", "k", "d.txt"));
+        Write("e.txt", "s\nstart\nx\nend");
+        Assert.Equal((Block("s", "start", "x", "end"), "", 0), Run("-t", "zz", "start", "-k", "end", "e.txt"));
+        Assert.Equal(("", "", 1), Run("-c", "-t", "zz", "start", "-k", "end", "e.txt"));
     }
 
     [Fact]

@@ -185,6 +185,11 @@ public partial class ContextGrep : GlobalScope
                         : end;
                     index = Convert.ToNumber(index) - 1;
                 }
+                else if (!Convert.ToBoolean(JsGet(engine, option, "strictly_context"), true)
+                    && Relational.JScriptCompare(index, JsSubtract(JsGet(engine, Lines, "length"), 1)) >= 0)
+                {
+                    index = Convert.ToNumber(index) - 1;
+                }
                 state = Output;
             }
             else if (state == Output)
