@@ -54,7 +54,7 @@ public partial class ContextGrep : GlobalScope
                 }
                 if (max < 0)
                 {
-                    max = max > total ? total : total + max + 1;
+                    max = -max > total ? 1 : total + max + 1;
                 }
                 max--;
                 if (min > max)
@@ -85,6 +85,7 @@ public partial class ContextGrep : GlobalScope
         for (double i = 0; i < Convert.ToNumber(range.length); i++)
         {
             ScriptObject current = (ScriptObject)range[i];
+            LateBinding.DeleteMember(map, Convert.ToString(current["min"], true));
             while (In.JScriptIn(Convert.ToNumber(current["min"]) - 1, map))
             {
                 current["min"] = Convert.ToNumber(current["min"]) - 1;
@@ -109,7 +110,7 @@ public partial class ContextGrep : GlobalScope
                     current["min"] = other["min"];
                     merged = true;
                 }
-                if (merged)
+                if (merged || (Convert.ToNumber(other["min"]) >= Convert.ToNumber(current["min"]) && Convert.ToNumber(other["max"]) <= Convert.ToNumber(current["max"])))
                 {
                     splice.Call(new object[] { j, 1 }, false, false, engine);
                 }
@@ -145,10 +146,17 @@ public partial class ContextGrep : GlobalScope
             object parts = StringPrototype.match(strPattern, engine, RegExpLiteralPattern);
             if (!Convert.ToBoolean(parts, true))
             {
-                return null;
+                return String2RegExp(@this, engine, strPattern, false, bIgnoreCase);
             }
             ScriptObject groups = (ScriptObject)parts;
-            return RegExpPrototype.compile(expression, groups[1], groups[2]);
+            try
+            {
+                return RegExpPrototype.compile(expression, groups[1], groups[2]);
+            }
+            catch (System.Exception)
+            {
+                return null;
+            }
         }
 
         // Quoted or plain text is matched literally.

@@ -148,14 +148,14 @@ public partial class ContextGrep : Microsoft.JScript.GlobalScope {
         };
 
         if (!prepareContextOption("context_from") || !prepareContextOption("context_to")) {
-            return finish(null);
+            return finish(2);
         }
 
         if (Microsoft.JScript.Typeof.JScriptTypeof(getMember(option, "key1")) == "string") {
             lineOffset = parsePlusNumber("key1");
             if (!isNotNumber(lineOffset)) {
                 reportError("key1 部分不支持 +N 格式的参数，字符串请写为 \'+N\'");
-                return finish(null);
+                return finish(2);
             }
             if (!Microsoft.JScript.Convert.ToBoolean(toNumberMap("key1"), true)) {
                 setMember(option, "key1", toRegExp("key1"));
@@ -173,12 +173,12 @@ public partial class ContextGrep : Microsoft.JScript.GlobalScope {
                     || Microsoft.JScript.Equality.JScriptEquals(getMember(option, "key2"), null)
                     || Microsoft.JScript.Equality.JScriptEquals(getMember(option, "context_to"), null)) {
             reportError("未指定有效的匹配条件，使用 --help 开关可查看帮助");
-            return finish(null);
+            return finish(2);
         }
 
         count = 0;
         index = 1;
-        if (lessThan.EvaluateRelational(index, getMember(argv, "length")) < 0) {
+        for (; lessThan.EvaluateRelational(index, getMember(argv, "length")) < 0; index = Microsoft.JScript.Convert.ToNumber(index) + 1) {
             saveLocals();
             object argument = Microsoft.JScript.LateBinding.CallValue(defaultThis(), argv, new object[] {
                         index}, false, true, c);
@@ -196,7 +196,7 @@ public partial class ContextGrep : Microsoft.JScript.GlobalScope {
                 }
                 try {
                     if (Microsoft.JScript.Convert.ToBoolean(getMember(getMember(ScriptHost, "StdIn"), "AtEndOfStream"), true)) {
-                        return finish(Microsoft.JScript.Empty.Value);
+                        continue;
                     }
                     saveLocals();
                     object content = callMember(getMember(ScriptHost, "StdIn"), "ReadAll", new object[0]);
@@ -216,7 +216,7 @@ public partial class ContextGrep : Microsoft.JScript.GlobalScope {
                 saveLocals();
                 object workResult = workFunction(defaultThis(), c, lines, option);
                 loadLocals();
-                return finish(workResult);
+                returnValue = workResult;
             }
             else {
                 saveLocals();
@@ -226,7 +226,7 @@ public partial class ContextGrep : Microsoft.JScript.GlobalScope {
                             new Microsoft.JScript.Closure(fileHandler)};
                 object listResult = Microsoft.JScript.LateBinding.CallValue(defaultThis(), SearchFilesFunction, listArguments, false, false, c);
                 loadLocals();
-                return finish(listResult);
+                returnValue = listResult;
             }
         }
         return finish(returnValue);

@@ -214,12 +214,16 @@ public partial class ContextGrep : GlobalScope {
         return null;
     }/* FileReadAll */
 
-    // ts = fso.OpenTextFile(file,1,false,unicode); the whole text, '' when it is empty.
+    // ts = fso.OpenTextFile(file,1,false,unicode); the whole text, '' when it is empty; ts is closed after.
     private static object ReadTextFile(VsaEngine engine, object fso, object file, bool unicode) {
         object ts = new LateBinding("OpenTextFile", Convert.ToObject(fso, engine)).Call(new object[]{file, 1, false, unicode}, false, false, engine);
-        if(Convert.ToBoolean(new LateBinding("AtEndOfStream", Convert.ToObject(ts, engine)).GetNonMissingValue(), true)){
-            return "";
+        try{
+            if(Convert.ToBoolean(new LateBinding("AtEndOfStream", Convert.ToObject(ts, engine)).GetNonMissingValue(), true)){
+                return "";
+            }
+            return new LateBinding("ReadAll", Convert.ToObject(ts, engine)).Call(new object[0], false, false, engine);
+        } finally{
+            new LateBinding("Close", Convert.ToObject(ts, engine)).Call(new object[0], false, false, engine);
         }
-        return new LateBinding("ReadAll", Convert.ToObject(ts, engine)).Call(new object[0], false, false, engine);
     }
 }

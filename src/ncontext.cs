@@ -36,9 +36,9 @@ public partial class ContextGrep : GlobalScope {
 						switches.Add("-" + letter);
 				}
 			} else {
-				string[] parts = text.Split('=');
+				string[] parts = Convert.ToString(argument, true).Split('=');
 				for (int n = 0; n < parts.Length && n < 2; n++)
-					switches.Add(parts[n]);
+					switches.Add(n == 0 ? parts[n].ToLowerInvariant() : parts[n]);
 			}
 
 			for (int position = 0; position < switches.Count; position++) {
@@ -70,7 +70,7 @@ public partial class ContextGrep : GlobalScope {
 								new[] { "color_key", "color_info", "color_path" },
 								new[] { "31;40", "33", "37;45" })) {
 							Error(scope, engine, "错误的 --color 设置: " + text);
-							return null;
+							return 2;
 						}
 						break;
 					case "--color-key":
@@ -78,7 +78,7 @@ public partial class ContextGrep : GlobalScope {
 						if (!ApplyColor(scope, engine, option, text, switches, ref index,
 								new[] { "color_key" }, new[] { "31;40" })) {
 							Error(scope, engine, "错误的 --color-key 设置: " + text);
-							return null;
+							return 2;
 						}
 						break;
 					case "--color-info":
@@ -86,14 +86,14 @@ public partial class ContextGrep : GlobalScope {
 						if (!ApplyColor(scope, engine, option, text, switches, ref index,
 								new[] { "color_info" }, new[] { "33" })) {
 							Error(scope, engine, "错误的 --color-info 设置: " + text);
-							return null;
+							return 2;
 						}
 						break;
 					case "--color-path":
 						if (!ApplyColor(scope, engine, option, text, switches, ref index,
 								new[] { "color_path" }, new[] { "37;45" })) {
 							Error(scope, engine, "错误的 --color-path 设置: " + text);
-							return null;
+							return 2;
 						}
 						break;
 					case "-g":
@@ -102,9 +102,11 @@ public partial class ContextGrep : GlobalScope {
 						break;
 					case "-r":
 					case "--repeat-option.key1":
+					case "--repeat-option-key1":
 						SetOption(option, "repeat_key1", true);
 						break;
 					case "--repeat-option.key2":
+					case "--repeat-option-key2":
 						SetOption(option, "repeat_key2", true);
 						break;
 					case "-e":
@@ -125,23 +127,25 @@ public partial class ContextGrep : GlobalScope {
 						SetOption(option, "unicodefile", "auto");
 						break;
 					case "--":
-						index = ScriptArgumentCount(engine);
+						while (++index < ScriptArgumentCount(engine))
+							CallMember(argv, "push", engine, ScriptArgument(engine, index));
 						break;
 					case "-f":
 					case "--from":
 					case "--context-from":
 						if (!TryReadValue(engine, text, switches, ref index, out value)) {
 							Error(scope, engine, "错误的 --context-from 设置: " + text);
-							return null;
+							return 2;
 						}
 						SetOption(option, "context_from", value);
 						break;
 					case "-t":
 					case "--to":
 					case "--set-context-to":
+					case "--context-to":
 						if (!TryReadValue(engine, text, switches, ref index, out value)) {
 							Error(scope, engine, "错误的 --context-to 设置: " + text);
-							return null;
+							return 2;
 						}
 						SetOption(option, "context_to", value);
 						break;
@@ -149,13 +153,13 @@ public partial class ContextGrep : GlobalScope {
 					case "--key2":
 						if (!TryReadValue(engine, text, switches, ref index, out value)) {
 							Error(scope, engine, "错误的 --key2 设置: " + text);
-							return null;
+							return 2;
 						}
 						SetOption(option, "key2", value);
 						break;
 					default:
 						Error(scope, engine, "错误的选项: " + text);
-						return null;
+						return 2;
 				}
 				if (IsLongSwitch(text))
 					break;
@@ -168,7 +172,7 @@ public partial class ContextGrep : GlobalScope {
 
 		if (!Convert.ToBoolean(argv.length, true)) {
 			Error(scope, engine, "未指定匹配条件，使用 --help 开关可查看帮助");
-			return null;
+			return 2;
 		}
 		if (Convert.ToNumber(argv.length) == 1)
 			CallMember(argv, "push", engine, "-");
@@ -212,7 +216,7 @@ public partial class ContextGrep : GlobalScope {
 	}
 
 	private static bool TryTakeNextArgument(VsaEngine engine, List<string> switches, ref int index, out object value) {
-		if (switches.Count == 1 && ScriptArgumentCount(engine) > index + 2) {
+		if (switches.Count == 1 && ScriptArgumentCount(engine) > index + 1) {
 			index++;
 			value = ScriptArgument(engine, index);
 			return true;

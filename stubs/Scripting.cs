@@ -54,6 +54,7 @@ namespace Scripting
     {
         public bool AtEndOfStream => reader.Peek() < 0;
         public string ReadAll() => reader.ReadToEnd();
+        public void Close() => reader.Dispose();
         public void WriteLine(string text) => writer.WriteLine(text);
     }
 }

@@ -16,7 +16,8 @@ public class JobTests : Ncontext
     {
         Write("a.txt", FiveLines);
         Assert.Equal((Block("two", "test three", "four"), "", 0), Run("-e", "/^T.ST/i", "a.txt"));
-        Assert.Equal(("", "未指定有效的匹配条件，使用 --help 开关可查看帮助\n", 0), Run("-e", "test", "a.txt"));
+        Assert.Equal((Block("two", "test three", "four"), "", 0), Run("-e", "test", "a.txt"));
+        Assert.Equal(("", "未指定有效的匹配条件，使用 --help 开关可查看帮助\n", 2), Run("-e", "/(/", "a.txt"));
     }
 
     [Fact]
@@ -31,6 +32,7 @@ public class JobTests : Ncontext
     {
         Write("a.txt", FiveLines + "\nsix");
         Assert.Equal((Block("one", "two", "test three", "four", "five"), "", 0), Run("-f", "+2", "--to=five", "test", "a.txt"));
+        Assert.Equal((Block("one", "two", "test three", "four", "five"), "", 0), Run("-f", "+2", "--context-to=five", "test", "a.txt"));
     }
 
     [Fact]
@@ -38,6 +40,9 @@ public class JobTests : Ncontext
     {
         Write("a.txt", "zero\n" + FiveLines + "\nsix");
         Assert.Equal((Block("zero", "one", "two", "test three", "four"), "", 0), Run("-k", "three", "one", "a.txt"));
+        Write("b.txt", "s\nk\nend\nEnd\nt");
+        Assert.Equal((Block("s", "k", "end", "End", "t"), "", 0), Run("--key2=End", "k", "b.txt"));
+        Assert.Equal((Block("s", "k", "end", "End"), "", 0), RunWithInput("s\nk\nend\nEnd\nt", "k", "-k", "end"));
     }
 
     [Fact]
@@ -67,11 +72,11 @@ public class JobTests : Ncontext
     [Fact]
     public void WrongUseIsReportedOnStandardError()
     {
-        Assert.Equal(("", "错误的选项: --nothing\n", 0), Run("--nothing", "test"));
-        Assert.Equal(("", "错误的选项: -nx\n", 0), Run("-nx", "test"));
-        Assert.Equal(("", "未指定匹配条件，使用 --help 开关可查看帮助\n", 0), Run("-n"));
-        Assert.Equal(("", "错误的 --context-from 设置: -f\n", 0), Run("test", "-f"));
-        Assert.Equal(("", "错误的 --context-to 设置: -t\n", 0), Run("-t", "test"));
-        Assert.Equal(("", "错误的 --key2 设置: --key2\n", 0), Run("test", "--key2"));
+        Assert.Equal(("", "错误的选项: --nothing\n", 2), Run("--nothing", "test"));
+        Assert.Equal(("", "错误的选项: -nx\n", 2), Run("-nx", "test"));
+        Assert.Equal(("", "未指定匹配条件，使用 --help 开关可查看帮助\n", 2), Run("-n"));
+        Assert.Equal(("", "错误的 --context-from 设置: -f\n", 2), Run("test", "-f"));
+        Assert.Equal(("", "错误的 --context-to 设置: -t\n", 2), Run("test", "a.txt", "-t"));
+        Assert.Equal(("", "错误的 --key2 设置: --key2\n", 2), Run("test", "--key2"));
     }
 }

@@ -22,10 +22,12 @@ public class RuleTests : Ncontext
         Write("a.txt", "abc\na.c\nPlus +1\nend\ntail");
         Assert.Equal((Block("abc", "a.c", "Plus +1"), "", 0), Run("a.c", "a.txt"));
         Assert.Equal((Block("a.c", "Plus +1", "end"), "", 0), Run("'+1'", "a.txt"));
-        Assert.Equal(("", "key1 部分不支持 +N 格式的参数，字符串请写为 '+N'\n", 0), Run("+1", "a.txt"));
+        Assert.Equal(("", "key1 部分不支持 +N 格式的参数，字符串请写为 '+N'\n", 2), Run("+1", "a.txt"));
         Assert.Equal(("", "", 1), Run("PLUS", "a.txt"));
         Assert.Equal((Block("a.c", "Plus +1", "end"), "", 0), Run("-i", "PLUS", "a.txt"));
         Assert.Equal((Block("Plus +1", "end", "tail"), "", 0), Run("4", "a.txt"));
+        Write("b.txt", "a\n-x\nb");
+        Assert.Equal((Block("a", "-x", "b"), "", 0), Run("--", "-x", "b.txt"));
     }
 
     [Fact]
@@ -35,6 +37,7 @@ public class RuleTests : Ncontext
         Assert.Equal((Block("L1", "L2", "L3") + "\n" + Block("L6", "L7", "L8", "L9"), "", 0), Run("-g", "2,-3--2", "a.txt"));
         Assert.Equal((Block("L2", "L3", "L4", "L5", "L6"), "", 0), Run("-g", "3-4,5", "a.txt"));
         Assert.Equal((Block("L1", "L2", "L3", "L4", "L5", "L6", "L7"), "", 0), Run("-g", "2-4,3-6", "a.txt"));
+        Assert.Equal((Block("L2", "L3", "L4", "L5"), "", 0), Run("-g", "3,3-4", "a.txt"));
     }
 
     [Fact]
@@ -56,6 +59,7 @@ public class RuleTests : Ncontext
         Write("b.txt", "k\ne1\ne2\nx\ny");
         Assert.Equal((Block("k", "e1", "e2"), "", 0), Run("-k", "e", "k", "b.txt"));
         Assert.Equal((Block("k", "e1", "e2", "x"), "", 0), Run("--repeat-option.key2", "-k", "e", "k", "b.txt"));
+        Assert.Equal((Block("k", "e1", "e2", "x"), "", 0), Run("--repeat-option-key2", "-k", "e", "k", "b.txt"));
         Write("c.txt", "a\nb\nk1\nk2");
         Assert.Equal((Block("b", "k1", "k2"), "", 0), Run("-r", "k", "c.txt"));
         Write("d.txt", "s\nk\nx\ne1\ne2");
@@ -73,7 +77,7 @@ public class RuleTests : Ncontext
         Assert.Equal((Block("one", "two", "test three", "four", "five"), "", 0), Run("-f", "1", "-t", "5", "test", "a.txt"));
         Assert.Equal((Block("two", "test three", "four", "five", "six"), "", 0), Run("-t", "absent", "test", "a.txt"));
         Assert.Equal(("", "", 1), Run("-c", "-t", "absent", "test", "a.txt"));
-        Assert.Equal(("", "上文条件不支持指定行号区间\n", 0), Run("-f", "1,3", "test", "a.txt"));
+        Assert.Equal(("", "上文条件不支持指定行号区间\n", 2), Run("-f", "1,3", "test", "a.txt"));
     }
 
     [Fact]
@@ -93,6 +97,7 @@ public class RuleTests : Ncontext
         Assert.Equal((Block("a", "test x", "b") + Block("test z"), "", 0), Run("-g", "test", "dir"));
         Assert.Equal((Block("a", "test x", "b"), "", 0), Run("test", "dir/*.txt"));
         Assert.Equal((Block("a", "test x", "b") + Block("c", "test y", "d"), "", 0), Run("-s", "test", "dir\\?.txt"));
+        Assert.Equal((Block("c", "test y", "d") + Block("a", "test x", "b"), "", 0), Run("test", "dir/sub/y.txt", "dir/x.txt"));
     }
 
     [Fact]
@@ -115,8 +120,8 @@ public class RuleTests : Ncontext
         Assert.Contains("\u001b[40mtest \u001b[00m three", output);
         Assert.Equal(("", 0), (error, code));
         Assert.Contains("\u001b[37m\u001b[44mtest", Run("--color=blue,white", "test", "a.txt").Out.Replace("\u001b[39;49m", ""));
-        Assert.Equal(("", "错误的 --color 设置: --color=bluex\n", 0), Run("--color=bluex", "test", "a.txt"));
-        Assert.Equal(("", "错误的 --color-info 设置: --color-info=red,x\n", 0), Run("--color-info=red,x", "test", "a.txt"));
+        Assert.Equal(("", "错误的 --color 设置: --color=bluex\n", 2), Run("--color=bluex", "test", "a.txt"));
+        Assert.Equal(("", "错误的 --color-info 设置: --color-info=red,x\n", 2), Run("--color-info=red,x", "test", "a.txt"));
         string path = Write("dir/b.txt", "test");
         Assert.StartsWith("\u001b[33m\r\n[1] " + path, Run("--color-path=yellow", "test", "dir/*.txt").Out.Replace("\u001b[39;49m", ""));
     }
