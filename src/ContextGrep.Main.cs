@@ -190,7 +190,7 @@ public partial class ContextGrep : Microsoft.JScript.GlobalScope {
                     count += 1;
                     filepathText = "\u001B[01;" + Microsoft.JScript.Convert.ToString(getMember(option, "color_path"), true) + "m\r\n[" + Microsoft.JScript.Convert.ToString(count) + "] <stdin>\u001B[00m\r\n";
                     saveLocals();
-                    Microsoft.JScript.LateBinding.CallValue(defaultThis(), PrintFunction, new object[] {
+                    Microsoft.JScript.LateBinding.CallValue(defaultThis(), AnsiConsoleColorFunction, new object[] {
                                 filepathText}, false, false, c);
                     loadLocals();
                 }

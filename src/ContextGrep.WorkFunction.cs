@@ -300,7 +300,7 @@ public partial class ContextGrep : GlobalScope
                         }
                         else
                         {
-                            LateBinding.CallValue(JsThis(engine), PrintFunction, new object[] { JsCall(engine, slice, "join", "\r\n") }, false, false, engine);
+                            LateBinding.CallValue(JsThis(engine), AnsiConsoleColorFunction, new object[] { JsCall(engine, slice, "join", "\r\n") }, false, false, engine);
                             System.Console.WriteLine("");
                         }
                     }

@@ -4,10 +4,10 @@ using Microsoft.JScript.Vsa;
 public partial class ContextGrep : GlobalScope
 {
     public static RegExpObject EscapePattern, AnsiEscapePattern, ColorPattern, NumberMapPattern, RangeItemPattern, QuotedStringPattern, RegExpLiteralPattern,
-        SingleQuoteContentPattern, SpecialCharPattern, MatchAllPattern, PathPrefixPattern, WildcardPattern2, PathSeparatorPattern, RegexEscapePattern,
+        SingleQuoteContentPattern, SpecialCharPattern, MatchAllPattern, PathPrefixPattern, WildcardCharacterPattern, PathSeparatorPattern, RegexEscapePattern,
         AnsiSplitRegex, ColorCodeRegex;
-    public static ScriptFunction DefaultFunction, ParseFunction, ReadInputFunction, PrintLineFunction, ExitFunction, UsageFunction, ValidateFunction,
-        SearchFilesFunction, ReservedFunction, ColorNameFunction, FormatFunction, PrintFunction;
+    public static ScriptFunction PretreatmentArgumentsFunction, MainFunction, WorkFunction, TestLineFunction, ErrorFunction, UsageFunction, String2NumberMapFunction,
+        SearchFilesFunction, FileReadAllFunction, String2RegExpFunction, ColorCode2AnsiColorFunction, AnsiConsoleColorFunction;
     public static object ScriptHost, Context, Context_version;
     public object FileSystem, pretreatment;
 

@@ -55,8 +55,8 @@ public partial class ContextGrep : GlobalScope {
         if(PathPrefixPattern == null){
             PathPrefixPattern = (RegExpObject)engine.GetOriginalRegExpConstructor().Construct("^.*[\\\\\\/]", false, false, false);
         }
-        if(WildcardPattern2 == null){
-            WildcardPattern2 = (RegExpObject)engine.GetOriginalRegExpConstructor().Construct("\\*|\\?|.", false, true, false);
+        if(WildcardCharacterPattern == null){
+            WildcardCharacterPattern = (RegExpObject)engine.GetOriginalRegExpConstructor().Construct("\\*|\\?|.", false, true, false);
         }
         FunctionObject escapeWildcard = FunctionExpression.JScriptFunctionExpression(typeof(ContextGrep).TypeHandle, "anonymous 4", nameof(EscapeWildcard), new string[]{"c"}, new JSLocalField[]{new JSLocalField("c", typeof(object).TypeHandle, 0), new JSLocalField("return value", typeof(object).TypeHandle, 1)}, false, false, "function(c){\r\n\t\t\t\t\t\tswitch(c){\r\n\t\t\t\t\t\t\tcase '*':return '.*'\r\n\t\t\t\t\t\t\tcase '?':return '.'\r\n\t\t\t\t\t\t}\r\n\t\t\t\t\t\treturn c.replace(/\\W/,'\\\\$&')\r\n\t\t\t\t\t}", engine);
         if(PathSeparatorPattern == null){
@@ -78,7 +78,7 @@ public partial class ContextGrep : GlobalScope {
             object fil = new LateBinding("replace", Convert.ToObject(strPath, engine)).Call(new object[]{PathPrefixPattern, ""}, false, false, engine);
 
             // convert the wildcard file name pattern to a regular expression
-            filePatternSource = new LateBinding("replace", Convert.ToObject(fil, engine)).Call(new object[]{WildcardPattern2, new Closure(escapeWildcard)}, false, false, engine);
+            filePatternSource = new LateBinding("replace", Convert.ToObject(fil, engine)).Call(new object[]{WildcardCharacterPattern, new Closure(escapeWildcard)}, false, false, engine);
 
             parts = new LateBinding("split", Convert.ToObject(strPath, engine)).Call(new object[]{PathSeparatorPattern}, false, false, engine);
             object partsObject = Convert.ToObject(parts, engine);
@@ -183,7 +183,7 @@ public partial class ContextGrep : GlobalScope {
                 && Convert.ToBoolean(colorPath, true)){
             parentFrame.localVars[7] = Convert.ToNumber(parentFrame.localVars[7]) + 1;
             string filepathText = "\u001B[01;" + Convert.ToString(colorPath, true) + "m\r\n[" + Convert.ToString(parentFrame.localVars[7], true) + "] " + Convert.ToString(filepath, true) + "\u001B[00m\r\n";
-            LateBinding.CallValue(defaultThis, PrintFunction, new object[]{filepathText}, false, false, engine);
+            LateBinding.CallValue(defaultThis, AnsiConsoleColorFunction, new object[]{filepathText}, false, false, engine);
         }
         try{
             object text = FileReadAll(defaultThis, engine, filepath, new LateBinding("unicodefile", Convert.ToObject(option, engine)).GetNonMissingValue());
