@@ -1,6 +1,6 @@
 public partial class ContextGrep : Microsoft.JScript.GlobalScope {
     [Microsoft.JScript.JSFunction(Microsoft.JScript.JSFunctionAttributeEnum.HasThisObject | Microsoft.JScript.JSFunctionAttributeEnum.HasStackFrame | Microsoft.JScript.JSFunctionAttributeEnum.HasEngine)]
-    public static object Main(object @this, Microsoft.JScript.Vsa.VsaEngine c, object option, object argv) {
+    public static object Main(object @this, Microsoft.JScript.Vsa.VsaEngine engine, object option, object argv) {
         object lineOffset = null, numberMap = null;
         double mapCount = 0;
         object index = null, returnValue = null;
@@ -8,7 +8,7 @@ public partial class ContextGrep : Microsoft.JScript.GlobalScope {
         object arg = null, filepathText = null, lines = null, err = null;
         Microsoft.JScript.Relational lessThan = new Microsoft.JScript.Relational((int)Microsoft.JScript.JSToken.LessThan);
         Microsoft.JScript.Relational greaterThan = new Microsoft.JScript.Relational((int)Microsoft.JScript.JSToken.GreaterThan);
-        Microsoft.JScript.RegExpObject lineBreakPattern = (Microsoft.JScript.RegExpObject)c.GetOriginalRegExpConstructor().Construct("\\r?\\n", false, true, false);
+        Microsoft.JScript.RegExpObject lineBreakPattern = (Microsoft.JScript.RegExpObject)engine.GetOriginalRegExpConstructor().Construct("\\r?\\n", false, true, false);
         Microsoft.JScript.FunctionObject fileHandler = Microsoft.JScript.FunctionExpression.JScriptFunctionExpression(typeof(ContextGrep).TypeHandle, "anonymous 3", nameof(SearchFile), new string[] {
                     "filepath"}, new Microsoft.JScript.JSLocalField[] {
                     new Microsoft.JScript.JSLocalField("filepath", typeof(object).TypeHandle, 0),
@@ -27,10 +27,10 @@ public partial class ContextGrep : Microsoft.JScript.GlobalScope {
                         "\n\t\t\t\t\t}\r\n\t\t\t\t\ttry{\r\n\t\t\t\t\t\tvar Lines = FileReadAll(filepath,option.uni" +
                         "codefile).replace(/\\r?\\n/g,\'\\n\').split(\'\\n\')\r\n\t\t\t\t\t}\r\n\t\t\t\t\tcatch(Err){" +
                         "\r\n\t\t\t\t\t\tError(\'无法读取文件: \'+filepath)\r\n\t\t\t\t\t\treturn 2\r\n\t\t\t\t\t}\r" +
-                        "\n\t\t\t\t\treturn workFunction(Lines,option)\r\n\t\t\t\t}", c);
+                        "\n\t\t\t\t\treturn workFunction(Lines,option)\r\n\t\t\t\t}", engine);
 
         System.Action saveLocals = delegate {
-            object[] frame = ((Microsoft.JScript.StackFrame)c.ScriptObjectStackTop()).localVars;
+            object[] frame = ((Microsoft.JScript.StackFrame)engine.ScriptObjectStackTop()).localVars;
             frame[0] = option;
             frame[1] = argv;
             frame[2] = lineOffset;
@@ -45,7 +45,7 @@ public partial class ContextGrep : Microsoft.JScript.GlobalScope {
             frame[11] = err;
         };
         System.Action loadLocals = delegate {
-            object[] frame = ((Microsoft.JScript.StackFrame)c.ScriptObjectStackTop()).localVars;
+            object[] frame = ((Microsoft.JScript.StackFrame)engine.ScriptObjectStackTop()).localVars;
             option = frame[0];
             argv = frame[1];
             lineOffset = frame[2];
@@ -64,30 +64,30 @@ public partial class ContextGrep : Microsoft.JScript.GlobalScope {
             saveLocals();
             return returnValue;
         };
-        System.Func<object> defaultThis = () => ((Microsoft.JScript.IActivationObject)c.ScriptObjectStackTop()).GetDefaultThisObject();
+        System.Func<object> defaultThis = () => ((Microsoft.JScript.IActivationObject)engine.ScriptObjectStackTop()).GetDefaultThisObject();
         System.Func<object, string, object> getMember = (target, name) => {
             Microsoft.JScript.LateBinding binding = new Microsoft.JScript.LateBinding(name);
-            binding.obj = Microsoft.JScript.Convert.ToObject(target, c);
+            binding.obj = Microsoft.JScript.Convert.ToObject(target, engine);
             return binding.GetNonMissingValue();
         };
         System.Action<object, string, object> setMember = (target, name, value) => {
             Microsoft.JScript.LateBinding binding = new Microsoft.JScript.LateBinding(name);
-            binding.obj = Microsoft.JScript.Convert.ToObject(target, c);
+            binding.obj = Microsoft.JScript.Convert.ToObject(target, engine);
             binding.SetValue(value);
         };
         System.Func<object, string, object[], object> callMember = (target, name, arguments) => {
             Microsoft.JScript.LateBinding binding = new Microsoft.JScript.LateBinding(name);
-            binding.obj = Microsoft.JScript.Convert.ToObject(target, c);
-            return binding.Call(arguments, false, false, c);
+            binding.obj = Microsoft.JScript.Convert.ToObject(target, engine);
+            return binding.Call(arguments, false, false, engine);
         };
         System.Action<string> reportError = message => {
             saveLocals();
-            Error(defaultThis(), c, message);
+            Error(defaultThis(), engine, message);
             loadLocals();
         };
         System.Func<string, object> toNumberMap = name => {
             saveLocals();
-            object result = String2NumberMap(defaultThis(), c, getMember(option, name), 1);
+            object result = String2NumberMap(defaultThis(), engine, getMember(option, name), 1);
             loadLocals();
             return result;
         };
@@ -96,7 +96,7 @@ public partial class ContextGrep : Microsoft.JScript.GlobalScope {
             object thisObject = defaultThis();
             object pattern = getMember(option, name);
             object useRegExp = getMember(option, "regexp");
-            object result = String2RegExp(thisObject, c, pattern, useRegExp, getMember(option, "ignorecase"));
+            object result = String2RegExp(thisObject, engine, pattern, useRegExp, getMember(option, "ignorecase"));
             loadLocals();
             return result;
         };
@@ -131,7 +131,7 @@ public partial class ContextGrep : Microsoft.JScript.GlobalScope {
             if (Microsoft.JScript.Convert.ToBoolean(numberMap, true)) {
                 mapCount = 0;
                 index = null;
-                System.Collections.IEnumerator keys = Microsoft.JScript.ForIn.JScriptGetEnumerator(Microsoft.JScript.Convert.ToForInObject(getMember(numberMap, "map"), c));
+                System.Collections.IEnumerator keys = Microsoft.JScript.ForIn.JScriptGetEnumerator(Microsoft.JScript.Convert.ToForInObject(getMember(numberMap, "map"), engine));
                 while (keys.MoveNext()) {
                     index = keys.Current;
                     mapCount += 1;
@@ -181,7 +181,7 @@ public partial class ContextGrep : Microsoft.JScript.GlobalScope {
         for (; lessThan.EvaluateRelational(index, getMember(argv, "length")) < 0; index = Microsoft.JScript.Convert.ToNumber(index) + 1) {
             saveLocals();
             object argument = Microsoft.JScript.LateBinding.CallValue(defaultThis(), argv, new object[] {
-                        index}, false, true, c);
+                        index}, false, true, engine);
             loadLocals();
             arg = argument;
             if (Microsoft.JScript.Equality.JScriptEquals(arg, "-")) {
@@ -191,7 +191,7 @@ public partial class ContextGrep : Microsoft.JScript.GlobalScope {
                     filepathText = "\u001B[01;" + Microsoft.JScript.Convert.ToString(getMember(option, "color_path"), true) + "m\r\n[" + Microsoft.JScript.Convert.ToString(count) + "] <stdin>\u001B[00m\r\n";
                     saveLocals();
                     Microsoft.JScript.LateBinding.CallValue(defaultThis(), AnsiConsoleColorFunction, new object[] {
-                                filepathText}, false, false, c);
+                                filepathText}, false, false, engine);
                     loadLocals();
                 }
                 try {
@@ -209,12 +209,12 @@ public partial class ContextGrep : Microsoft.JScript.GlobalScope {
                     lines = splitLines;
                 }
                 catch (System.Exception exception) {
-                    err = Microsoft.JScript.Try.JScriptExceptionValue(exception, c);
+                    err = Microsoft.JScript.Try.JScriptExceptionValue(exception, engine);
                     reportError("无法读取文件: <stdin>");
                     return finish(2);
                 }
                 saveLocals();
-                object workResult = workFunction(defaultThis(), c, lines, option);
+                object workResult = workFunction(defaultThis(), engine, lines, option);
                 loadLocals();
                 returnValue = workResult;
             }
@@ -224,7 +224,7 @@ public partial class ContextGrep : Microsoft.JScript.GlobalScope {
                             arg,
                             getMember(option, "subdir"),
                             new Microsoft.JScript.Closure(fileHandler)};
-                object listResult = Microsoft.JScript.LateBinding.CallValue(defaultThis(), SearchFilesFunction, listArguments, false, false, c);
+                object listResult = Microsoft.JScript.LateBinding.CallValue(defaultThis(), SearchFilesFunction, listArguments, false, false, engine);
                 loadLocals();
                 returnValue = listResult;
             }

@@ -6,38 +6,38 @@ public partial class ContextGrep : Microsoft.JScript.GlobalScope
     public static string ColorNameToAnsiCode(object @this, Microsoft.JScript.Vsa.VsaEngine engine, object strColor)
     {
         string result = null;
-        Microsoft.JScript.LateBinding lateB1 = new Microsoft.JScript.LateBinding("toLowerCase");
-        lateB1.obj = Microsoft.JScript.Convert.ToObject(strColor, engine);
-        object test1 = lateB1.Call(new object[] { }, false, false, engine);
-        if (Microsoft.JScript.StrictEquality.JScriptStrictEquals(test1, "black"))
+        Microsoft.JScript.LateBinding toLowerCaseBinding = new Microsoft.JScript.LateBinding("toLowerCase");
+        toLowerCaseBinding.obj = Microsoft.JScript.Convert.ToObject(strColor, engine);
+        object lowerColor = toLowerCaseBinding.Call(new object[] { }, false, false, engine);
+        if (Microsoft.JScript.StrictEquality.JScriptStrictEquals(lowerColor, "black"))
         {
             result = "30";
         }
-        else if (Microsoft.JScript.StrictEquality.JScriptStrictEquals(test1, "red"))
+        else if (Microsoft.JScript.StrictEquality.JScriptStrictEquals(lowerColor, "red"))
         {
             result = "31";
         }
-        else if (Microsoft.JScript.StrictEquality.JScriptStrictEquals(test1, "green"))
+        else if (Microsoft.JScript.StrictEquality.JScriptStrictEquals(lowerColor, "green"))
         {
             result = "32";
         }
-        else if (Microsoft.JScript.StrictEquality.JScriptStrictEquals(test1, "yellow"))
+        else if (Microsoft.JScript.StrictEquality.JScriptStrictEquals(lowerColor, "yellow"))
         {
             result = "33";
         }
-        else if (Microsoft.JScript.StrictEquality.JScriptStrictEquals(test1, "blue"))
+        else if (Microsoft.JScript.StrictEquality.JScriptStrictEquals(lowerColor, "blue"))
         {
             result = "34";
         }
-        else if (Microsoft.JScript.StrictEquality.JScriptStrictEquals(test1, "magenta"))
+        else if (Microsoft.JScript.StrictEquality.JScriptStrictEquals(lowerColor, "magenta"))
         {
             result = "35";
         }
-        else if (Microsoft.JScript.StrictEquality.JScriptStrictEquals(test1, "cyan"))
+        else if (Microsoft.JScript.StrictEquality.JScriptStrictEquals(lowerColor, "cyan"))
         {
             result = "36";
         }
-        else if (Microsoft.JScript.StrictEquality.JScriptStrictEquals(test1, "white"))
+        else if (Microsoft.JScript.StrictEquality.JScriptStrictEquals(lowerColor, "white"))
         {
             result = "37";
         }
@@ -48,15 +48,15 @@ public partial class ContextGrep : Microsoft.JScript.GlobalScope
     [Microsoft.JScript.JSFunction(Microsoft.JScript.JSFunctionAttributeEnum.HasThisObject | Microsoft.JScript.JSFunctionAttributeEnum.HasStackFrame | Microsoft.JScript.JSFunctionAttributeEnum.HasEngine)]
     public static void ansisys_ConsoleColor(object @this, Microsoft.JScript.Vsa.VsaEngine engine, object strText)
     {
-        Microsoft.JScript.FunctionObject func1;
-        Microsoft.JScript.ScriptFunction funexpr2;
-        Microsoft.JScript.LateBinding lateB3 = new Microsoft.JScript.LateBinding("replace");
+        Microsoft.JScript.FunctionObject applyAnsiCodes;
+        Microsoft.JScript.ScriptFunction AnsiColor2ConsoleColor;
+        Microsoft.JScript.LateBinding replaceBinding = new Microsoft.JScript.LateBinding("replace");
         if (ContextGrep.AnsiSplitRegex == null)
         {
             ContextGrep.AnsiSplitRegex = (Microsoft.JScript.RegExpObject)engine.GetOriginalRegExpConstructor().Construct("[^\\x1b]+|(\\x1b\\[\\x1b)|\\x1b\\[(\\d\\d(?:;\\d\\d)*)m|.", false, true, false);
         }
 
-        func1 = Microsoft.JScript.FunctionExpression.JScriptFunctionExpression(typeof(ContextGrep).TypeHandle, "anonymous 5", nameof(ApplyAnsiCodes),
+        applyAnsiCodes = Microsoft.JScript.FunctionExpression.JScriptFunctionExpression(typeof(ContextGrep).TypeHandle, "anonymous 5", nameof(ApplyAnsiCodes),
             new string[] {
                 "$0",
                 "$1",
@@ -75,7 +75,7 @@ public partial class ContextGrep : Microsoft.JScript.GlobalScope
             "function($0,$1,$2,$3){\r\n\t\t\t\tif($1)return Console.Write('\\x1b[')\r\n\t\t\t\tif($2){\r\n\t\t\t\t\tvar $2_regexp = /(\\d)(\\d)/g\r\n\t\t\t\t\tvar exec\r\n\t\t\t\t\twhile(exec = $2_regexp.exec($2)){\r\n\t\t\t\t\t\tif(exec[0]=='00'){\r\n\t\t\t\t\t\t\tConsole.ResetColor()\r\n\t\t\t\t\t\t} else if(exec[1]=='3'){\r\n\t\t\t\t\t\t\tConsole.ForegroundColor = AnsiColor2ConsoleColor(exec[2])\r\n\t\t\t\t\t\t} else if(exec[1]=='4'){\r\n\t\t\t\t\t\t\tConsole.BackgroundColor = AnsiColor2ConsoleColor(exec[2])\r\n\t\t\t\t\t\t}\r\n\t\t\t\t\t}\r\n\t\t\t\t} else {\r\n\t\t\t\t\tConsole.Write($0)\r\n\t\t\t\t}\r\n\t\t\t}",
             engine);
 
-        funexpr2 = Microsoft.JScript.FunctionDeclaration.JScriptFunctionDeclaration(typeof(ContextGrep).TypeHandle, "AnsiColor2ConsoleColor", nameof(LookUpConsoleColorName),
+        AnsiColor2ConsoleColor = Microsoft.JScript.FunctionDeclaration.JScriptFunctionDeclaration(typeof(ContextGrep).TypeHandle, "AnsiColor2ConsoleColor", nameof(LookUpConsoleColorName),
             new string[] {
                 "strColor"}, new Microsoft.JScript.JSLocalField[] {
             new Microsoft.JScript.JSLocalField("strColor", typeof(Object).TypeHandle, 0),
@@ -83,20 +83,19 @@ public partial class ContextGrep : Microsoft.JScript.GlobalScope
             new Microsoft.JScript.JSLocalField("return value", typeof(Object).TypeHandle, 2)}, false, false,
             "function AnsiColor2ConsoleColor(strColor){\r\n\t\t\tvar ConsoleColorList = {\r\n\t\t\t\t'0':'Black',\r\n\t\t\t\t'1':'Red',\r\n\t\t\t\t'2':'Green',\r\n\t\t\t\t'3':'Yellow',\r\n\t\t\t\t'4':'Blue',\r\n\t\t\t\t'5':'Magenta',\r\n\t\t\t\t'6':'Cyan',\r\n\t\t\t\t'7':'White'\r\n\t\t\t}\r\n\t\t\treturn(ConsoleColorList[strColor])\r\n\t\t}",
             null, engine);
-        object[] localVars1;
-        localVars1 = ((Microsoft.JScript.StackFrame)engine.ScriptObjectStackTop()).localVars;
-        localVars1[0] = strText;
-        localVars1[1] = funexpr2;
+        object[] localVars;
+        localVars = ((Microsoft.JScript.StackFrame)engine.ScriptObjectStackTop()).localVars;
+        localVars[0] = strText;
+        localVars[1] = AnsiColor2ConsoleColor;
 
-        lateB3.obj = Microsoft.JScript.Convert.ToObject(strText, engine);
-        lateB3.Call(new object[] {
+        replaceBinding.obj = Microsoft.JScript.Convert.ToObject(strText, engine);
+        replaceBinding.Call(new object[] {
             ContextGrep.AnsiSplitRegex,
-            new Microsoft.JScript.Closure(func1)}, false, false, engine);
+            new Microsoft.JScript.Closure(applyAnsiCodes)}, false, false, engine);
         strText = ((Microsoft.JScript.StackFrame)engine.ScriptObjectStackTop()).localVars[0];
-        object[] localVars2;
-        localVars2 = ((Microsoft.JScript.StackFrame)engine.ScriptObjectStackTop()).localVars;
-        localVars2[0] = strText;
-        localVars2[1] = funexpr2;
+        localVars = ((Microsoft.JScript.StackFrame)engine.ScriptObjectStackTop()).localVars;
+        localVars[0] = strText;
+        localVars[1] = AnsiColor2ConsoleColor;
     }
 
     [Microsoft.JScript.JSFunction(Microsoft.JScript.JSFunctionAttributeEnum.HasThisObject | Microsoft.JScript.JSFunctionAttributeEnum.IsNested | Microsoft.JScript.JSFunctionAttributeEnum.HasEngine)]
@@ -114,10 +113,10 @@ public partial class ContextGrep : Microsoft.JScript.GlobalScope
             ContextGrep.ColorCodeRegex = (Microsoft.JScript.RegExpObject)engine.GetOriginalRegExpConstructor().Construct("(\\d)(\\d)", false, true, false);
         }
 
-        Microsoft.JScript.LateBinding lateB2 = new Microsoft.JScript.LateBinding("exec");
-        Microsoft.JScript.Equality eq1 = new Microsoft.JScript.Equality(53);
-        Microsoft.JScript.Equality eq2 = new Microsoft.JScript.Equality(53);
-        Microsoft.JScript.Equality eq3 = new Microsoft.JScript.Equality(53);
+        Microsoft.JScript.LateBinding execBinding = new Microsoft.JScript.LateBinding("exec");
+        Microsoft.JScript.Equality resetEquality = new Microsoft.JScript.Equality((int)Microsoft.JScript.JSToken.Equal);
+        Microsoft.JScript.Equality foregroundEquality = new Microsoft.JScript.Equality((int)Microsoft.JScript.JSToken.Equal);
+        Microsoft.JScript.Equality backgroundEquality = new Microsoft.JScript.Equality((int)Microsoft.JScript.JSToken.Equal);
 
         if (Microsoft.JScript.Convert.ToBoolean(escapedEscape, true))
         {
@@ -129,8 +128,8 @@ public partial class ContextGrep : Microsoft.JScript.GlobalScope
             Microsoft.JScript.RegExpObject regex = ContextGrep.ColorCodeRegex;
             while (true)
             {
-                lateB2.obj = regex;
-                exec = Microsoft.JScript.LateBinding.CallValue((object)regex, lateB2.GetNonMissingValue(), new object[] { codes }, false, false, engine);
+                execBinding.obj = regex;
+                exec = Microsoft.JScript.LateBinding.CallValue(regex, execBinding.GetNonMissingValue(), new object[] { codes }, false, false, engine);
                 if (!Microsoft.JScript.Convert.ToBoolean(exec, true))
                 {
                     break;
@@ -139,11 +138,11 @@ public partial class ContextGrep : Microsoft.JScript.GlobalScope
                 parentScope = engine.ScriptObjectStackTop().GetParent();
                 ((Microsoft.JScript.StackFrame)parentScope).localVars[1] = AnsiColor2ConsoleColor;
                 parentScope.GetParent();
-                object exec1 = Microsoft.JScript.LateBinding.CallValue(((Microsoft.JScript.IActivationObject)engine.ScriptObjectStackTop()).GetDefaultThisObject(), exec, new object[] { 0 }, false, true, engine);
+                object pair = Microsoft.JScript.LateBinding.CallValue(((Microsoft.JScript.IActivationObject)engine.ScriptObjectStackTop()).GetDefaultThisObject(), exec, new object[] { 0 }, false, true, engine);
                 parentScope = engine.ScriptObjectStackTop().GetParent();
                 AnsiColor2ConsoleColor = (Microsoft.JScript.ScriptFunction)Microsoft.JScript.Convert.ToObject2(((Microsoft.JScript.StackFrame)parentScope).localVars[1], engine);
                 parentScope.GetParent();
-                if (eq1.EvaluateEquality(exec1, "00"))
+                if (resetEquality.EvaluateEquality(pair, "00"))
                 {
                     System.Console.ResetColor();
                 }
@@ -152,44 +151,42 @@ public partial class ContextGrep : Microsoft.JScript.GlobalScope
                     parentScope = engine.ScriptObjectStackTop().GetParent();
                     ((Microsoft.JScript.StackFrame)parentScope).localVars[1] = AnsiColor2ConsoleColor;
                     parentScope.GetParent();
-                    object call1 = Microsoft.JScript.LateBinding.CallValue(((Microsoft.JScript.IActivationObject)engine.ScriptObjectStackTop()).GetDefaultThisObject(), exec, new object[] { 1 }, false, true, engine);
+                    object firstDigit = Microsoft.JScript.LateBinding.CallValue(((Microsoft.JScript.IActivationObject)engine.ScriptObjectStackTop()).GetDefaultThisObject(), exec, new object[] { 1 }, false, true, engine);
                     parentScope = engine.ScriptObjectStackTop().GetParent();
                     AnsiColor2ConsoleColor = (Microsoft.JScript.ScriptFunction)Microsoft.JScript.Convert.ToObject2(((Microsoft.JScript.StackFrame)parentScope).localVars[1], engine);
                     parentScope.GetParent();
-                    if (eq2.EvaluateEquality(call1, "3"))
+                    if (foregroundEquality.EvaluateEquality(firstDigit, "3"))
                     {
-                        object obj1 = ((Microsoft.JScript.IActivationObject)engine.ScriptObjectStackTop()).GetDefaultThisObject();
-                        Microsoft.JScript.Vsa.VsaEngine vsaEngine1 = engine;
+                        object thisObject = ((Microsoft.JScript.IActivationObject)engine.ScriptObjectStackTop()).GetDefaultThisObject();
                         parentScope = engine.ScriptObjectStackTop().GetParent();
                         ((Microsoft.JScript.StackFrame)parentScope).localVars[1] = AnsiColor2ConsoleColor;
                         parentScope.GetParent();
-                        object call2 = Microsoft.JScript.LateBinding.CallValue(((Microsoft.JScript.IActivationObject)engine.ScriptObjectStackTop()).GetDefaultThisObject(), exec, new object[] { 2 }, false, true, engine);
+                        object foregroundDigit = Microsoft.JScript.LateBinding.CallValue(((Microsoft.JScript.IActivationObject)engine.ScriptObjectStackTop()).GetDefaultThisObject(), exec, new object[] { 2 }, false, true, engine);
                         parentScope = engine.ScriptObjectStackTop().GetParent();
                         AnsiColor2ConsoleColor = (Microsoft.JScript.ScriptFunction)Microsoft.JScript.Convert.ToObject2(((Microsoft.JScript.StackFrame)parentScope).localVars[1], engine);
                         parentScope.GetParent();
-                        System.Console.ForegroundColor = (System.ConsoleColor)Microsoft.JScript.Convert.CoerceT(ContextGrep.LookUpConsoleColorName(obj1, vsaEngine1, call2), typeof(System.ConsoleColor), false);
+                        System.Console.ForegroundColor = (System.ConsoleColor)Microsoft.JScript.Convert.CoerceT(ContextGrep.LookUpConsoleColorName(thisObject, engine, foregroundDigit), typeof(System.ConsoleColor), false);
                     }
                     else
                     {
                         parentScope = engine.ScriptObjectStackTop().GetParent();
                         ((Microsoft.JScript.StackFrame)parentScope).localVars[1] = AnsiColor2ConsoleColor;
                         parentScope.GetParent();
-                        object call3 = Microsoft.JScript.LateBinding.CallValue(((Microsoft.JScript.IActivationObject)engine.ScriptObjectStackTop()).GetDefaultThisObject(), exec, new object[] { 1 }, false, true, engine);
+                        object firstDigitAgain = Microsoft.JScript.LateBinding.CallValue(((Microsoft.JScript.IActivationObject)engine.ScriptObjectStackTop()).GetDefaultThisObject(), exec, new object[] { 1 }, false, true, engine);
                         parentScope = engine.ScriptObjectStackTop().GetParent();
                         AnsiColor2ConsoleColor = (Microsoft.JScript.ScriptFunction)Microsoft.JScript.Convert.ToObject2(((Microsoft.JScript.StackFrame)parentScope).localVars[1], engine);
                         parentScope.GetParent();
-                        if (eq3.EvaluateEquality(call3, "4"))
+                        if (backgroundEquality.EvaluateEquality(firstDigitAgain, "4"))
                         {
-                            object obj2 = ((Microsoft.JScript.IActivationObject)engine.ScriptObjectStackTop()).GetDefaultThisObject();
-                            Microsoft.JScript.Vsa.VsaEngine vsaEngine2 = engine;
+                            object thisObject = ((Microsoft.JScript.IActivationObject)engine.ScriptObjectStackTop()).GetDefaultThisObject();
                             parentScope = engine.ScriptObjectStackTop().GetParent();
                             ((Microsoft.JScript.StackFrame)parentScope).localVars[1] = AnsiColor2ConsoleColor;
                             parentScope.GetParent();
-                            object call4 = Microsoft.JScript.LateBinding.CallValue(((Microsoft.JScript.IActivationObject)engine.ScriptObjectStackTop()).GetDefaultThisObject(), exec, new object[] { 2 }, false, true, engine);
+                            object backgroundDigit = Microsoft.JScript.LateBinding.CallValue(((Microsoft.JScript.IActivationObject)engine.ScriptObjectStackTop()).GetDefaultThisObject(), exec, new object[] { 2 }, false, true, engine);
                             parentScope = engine.ScriptObjectStackTop().GetParent();
                             AnsiColor2ConsoleColor = (Microsoft.JScript.ScriptFunction)Microsoft.JScript.Convert.ToObject2(((Microsoft.JScript.StackFrame)parentScope).localVars[1], engine);
                             parentScope.GetParent();
-                            System.Console.BackgroundColor = (System.ConsoleColor)Microsoft.JScript.Convert.CoerceT(ContextGrep.LookUpConsoleColorName(obj2, vsaEngine2, call4), typeof(System.ConsoleColor), false);
+                            System.Console.BackgroundColor = (System.ConsoleColor)Microsoft.JScript.Convert.CoerceT(ContextGrep.LookUpConsoleColorName(thisObject, engine, backgroundDigit), typeof(System.ConsoleColor), false);
                         }
                     }
                 }
@@ -218,8 +215,7 @@ public partial class ContextGrep : Microsoft.JScript.GlobalScope
         colorList.SetMemberValue2("5", "Magenta");
         colorList.SetMemberValue2("6", "Cyan");
         colorList.SetMemberValue2("7", "White");
-        object ConsoleColorList = colorList;
-        object result = Microsoft.JScript.LateBinding.CallValue(((Microsoft.JScript.IActivationObject)engine.ScriptObjectStackTop()).GetDefaultThisObject(), ConsoleColorList, new object[] { strColor }, false, true, engine);
+        object result = Microsoft.JScript.LateBinding.CallValue(((Microsoft.JScript.IActivationObject)engine.ScriptObjectStackTop()).GetDefaultThisObject(), colorList, new object[] { strColor }, false, true, engine);
         return result;
     }
 }
