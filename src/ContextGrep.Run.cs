@@ -185,7 +185,7 @@ public partial class ContextGrep : GlobalScope {
             new JSLocalField("AnsiColor2ConsoleColor", typeof(ScriptFunction).TypeHandle, 1)
         }, true, false, "function ansisys_ConsoleColor(strText){\r\n" + "\t\tstrText.replace(\r\n" + "\t\t\t/[^\\x1b]+|(\\x1b\\[\\x1b)|\\x1b\\[(\\d\\d(?:;\\d\\d)*)m|./g,\r\n" + "\t\t\tfunction($0,$1,$2,$3){\r\n" + "\t\t\t\tif($1)return Console.Write('\\x1b[')\r\n" + "\t\t\t\tif($2){\r\n" + "\t\t\t\t\tvar $2_regexp = /(\\d)(\\d)/g\r\n" + "\t\t\t\t\tvar exec\r\n" + "\t\t\t\t\twhile(exec = $2_regexp.exec($2)){\r\n" + "\t\t\t\t\t\tif(exec[0]=='00'){\r\n" + "\t\t\t\t\t\t\tConsole.ResetColor()\r\n" + "\t\t\t\t\t\t} else if(exec[1]=='3'){\r\n" + "\t\t\t\t\t\t\tConsole.ForegroundColor = AnsiColor2ConsoleColor(exec[2])\r\n" + "\t\t\t\t\t\t} else if(exec[1]=='4'){\r\n" + "\t\t\t\t\t\t\tConsole.BackgroundColor = AnsiColor2ConsoleColor(exec[2])\r\n" + "\t\t\t\t\t\t}\r\n" + "\t\t\t\t\t}\r\n" + "\t\t\t\t} else {\r\n" + "\t\t\t\t\tConsole.Write($0)\r\n" + "\t\t\t\t}\r\n" + "\t\t\t}\r\n" + "\t\t)\r\n" + "\r\n" + "\t\tfunction AnsiColor2ConsoleColor(strColor){\r\n" + "\t\t\tvar ConsoleColorList = {\r\n" + "\t\t\t\t'0':'Black',\r\n" + "\t\t\t\t'1':'Red',\r\n" + "\t\t\t\t'2':'Green',\r\n" + "\t\t\t\t'3':'Yellow',\r\n" + "\t\t\t\t'4':'Blue',\r\n" + "\t\t\t\t'5':'Magenta',\r\n" + "\t\t\t\t'6':'Cyan',\r\n" + "\t\t\t\t'7':'White'\r\n" + "\t\t\t}\r\n" + "\t\t\treturn(ConsoleColorList[strColor])\r\n" + "\t\t}\r\n" + "\t}", null, engine);
         Context = "ncontext.exe ";
-        GlobalScope globalScope = ((IActivationObject)(object)engine.ScriptObjectStackTop()).GetGlobalScope();
+        GlobalScope globalScope = ((IActivationObject)engine.ScriptObjectStackTop()).GetGlobalScope();
         splitBinding.obj = Microsoft.JScript.Convert.ToObject(Context, engine);
         Context_version = Microsoft.JScript.Convert.ToString(Microsoft.JScript.LateBinding.CallValue(globalScope, splitBinding.Call(new System.Object[] {
             " "
@@ -193,7 +193,7 @@ public partial class ContextGrep : GlobalScope {
             0
         }, false, true, engine), true) + "  v1.1.2  获取指定行的上下文  by [http://www.forum.example] ToolAuthor";
         JSObject host = engine.GetOriginalObjectConstructor().ConstructObject();
-        host.SetMemberValue2("Arguments", Microsoft.JScript.LateBinding.CallValue(((IActivationObject)(object)engine.ScriptObjectStackTop()).GetGlobalScope(), new Closure(argumentsFunction), new System.Object[] {
+        host.SetMemberValue2("Arguments", Microsoft.JScript.LateBinding.CallValue(((IActivationObject)engine.ScriptObjectStackTop()).GetGlobalScope(), new Closure(argumentsFunction), new System.Object[] {
             System.Environment.GetCommandLineArgs()
         }, false, false, engine));
         host.SetMemberValue2("StdIn", engine.GetOriginalObjectConstructor().ConstructObject());
@@ -220,7 +220,7 @@ public partial class ContextGrep : GlobalScope {
         stdErrBinding.SetValue(stdErrStreamBinding.Call(new System.Object[] {
             2
         }, false, false, engine));
-        this.pretreatment = Microsoft.JScript.LateBinding.CallValue(((IActivationObject)(object)engine.ScriptObjectStackTop()).GetDefaultThisObject(), PretreatmentArgumentsFunction, new System.Object[] { }, false, false, engine);
+        this.pretreatment = Microsoft.JScript.LateBinding.CallValue(((IActivationObject)engine.ScriptObjectStackTop()).GetDefaultThisObject(), PretreatmentArgumentsFunction, new System.Object[] { }, false, false, engine);
         if (!Microsoft.JScript.GlobalObject.isNaN(this.pretreatment) || Microsoft.JScript.Equality.JScriptEquals(this.pretreatment, null)) {
             quitBinding.obj = Microsoft.JScript.Convert.ToObject(ScriptHost, engine);
             quitBinding.Call(new System.Object[] {
@@ -228,7 +228,7 @@ public partial class ContextGrep : GlobalScope {
             }, false, false, engine);
         } else {
             quitMainBinding.obj = Microsoft.JScript.Convert.ToObject(ScriptHost, engine);
-            Object thisObject = ((IActivationObject)(object)engine.ScriptObjectStackTop()).GetDefaultThisObject();
+            Object thisObject = ((IActivationObject)engine.ScriptObjectStackTop()).GetDefaultThisObject();
             System.Object[] mainArguments = new System.Object[2];
             optionBinding.obj = Microsoft.JScript.Convert.ToObject(this.pretreatment, engine);
             mainArguments[0] = optionBinding.GetNonMissingValue();

@@ -26,7 +26,7 @@ public partial class ContextGrep : GlobalScope
             ColorPattern = (RegExpObject) engine.GetOriginalRegExpConstructor().Construct("^(\\w+)(?:,(\\w+))?$", false, false, false);
         }
         ScriptFunction getAnsiCode = FunctionDeclaration.JScriptFunctionDeclaration(
-            typeof(ContextGrep).TypeHandle, "getAnsiCode", nameof(ColorNameToAnsiCode), new string[] {"strColor"}, new JSLocalField[] {new JSLocalField("strColor", typeof(object).TypeHandle, (byte) 0), new JSLocalField("return value", typeof(string).TypeHandle, (byte) 1)}, false, false, "function getAnsiCode(strColor){\r\n\t\tswitch(strColor.toLowerCase()){\r\n\t\t\tcase 'black':\treturn '30'\r\n\t\t\tcase 'red':\treturn '31'\r\n\t\t\tcase 'green':\treturn '32'\r\n\t\t\tcase 'yellow':\treturn '33'\r\n\t\t\tcase 'blue':\treturn '34'\r\n\t\t\tcase 'magenta':\treturn '35'\r\n\t\t\tcase 'cyan':\treturn '36'\r\n\t\t\tcase 'white':\treturn '37'\r\n\t\t}\r\n\t}", null, engine);
+            typeof(ContextGrep).TypeHandle, "getAnsiCode", nameof(ColorNameToAnsiCode), new string[] {"strColor"}, new JSLocalField[] {new JSLocalField("strColor", typeof(object).TypeHandle, 0), new JSLocalField("return value", typeof(string).TypeHandle, 1)}, false, false, "function getAnsiCode(strColor){\r\n\t\tswitch(strColor.toLowerCase()){\r\n\t\t\tcase 'black':\treturn '30'\r\n\t\t\tcase 'red':\treturn '31'\r\n\t\t\tcase 'green':\treturn '32'\r\n\t\t\tcase 'yellow':\treturn '33'\r\n\t\t\tcase 'blue':\treturn '34'\r\n\t\t\tcase 'magenta':\treturn '35'\r\n\t\t\tcase 'cyan':\treturn '36'\r\n\t\t\tcase 'white':\treturn '37'\r\n\t\t}\r\n\t}", null, engine);
         LateBinding matchBinding = new LateBinding("match");
         matchBinding.obj = Convert.ToObject(strColor, engine);
         object match = matchBinding.Call(new object[] {ColorPattern}, false, false, engine);
@@ -48,16 +48,12 @@ public partial class ContextGrep : GlobalScope
                     LateBinding backgroundSubstr = new LateBinding("substr");
                     string[] parts = new string[5];
                     parts[0] = "3";
-                    string[] foregroundParts = parts;
-                    int foregroundIndex = 1;
                     foregroundSubstr.obj = Convert.ToObject(foregroundCode, engine);
-                    foregroundParts[foregroundIndex] = Convert.ToString(foregroundSubstr.Call(new object[] {1}, false, false, engine), true);
+                    parts[1] = Convert.ToString(foregroundSubstr.Call(new object[] {1}, false, false, engine), true);
                     parts[2] = ";";
                     parts[3] = "4";
-                    string[] backgroundParts = parts;
-                    int backgroundIndex = 4;
                     backgroundSubstr.obj = Convert.ToObject(backgroundCode, engine);
-                    backgroundParts[backgroundIndex] = Convert.ToString(backgroundSubstr.Call(new object[] {1}, false, false, engine), true);
+                    parts[4] = Convert.ToString(backgroundSubstr.Call(new object[] {1}, false, false, engine), true);
                     result = string.Concat(parts);
                 }
                 else

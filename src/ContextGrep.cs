@@ -24,7 +24,7 @@ public partial class ContextGrep : GlobalScope
         object result;
         LateBinding sliceBinding = new LateBinding("slice");
         LateBinding lengthBinding = new LateBinding("length");
-        Relational comparison = new Relational(58);
+        Relational comparison = new Relational((int)JSToken.LessThan);
         if (EscapePattern == null)
         {
             EscapePattern = ((RegExpObject)(engine.GetOriginalRegExpConstructor().Construct("\\W", false, true, false)));

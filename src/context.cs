@@ -16,9 +16,7 @@ public partial class ContextGrep : GlobalScope {
             // key: number key
             result = (new Equality((int)JSToken.Equal).EvaluateEquality(i, obj))? i: null;
         } else {
-            object e = i;
-
-            if(In.JScriptIn(e, new LateBinding("map", Convert.ToObject(obj, engine)).GetNonMissingValue())){
+            if(In.JScriptIn(i, new LateBinding("map", Convert.ToObject(obj, engine)).GetNonMissingValue())){
                 // key: particular key
                 result = i;
             } else {
